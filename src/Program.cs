@@ -11,11 +11,9 @@ namespace BPBar
 		[STAThread]
 		static void Main(string[] args)
 		{
-			// The two appended tokens mean "-test" is always present, so the saved network
-			// "cocktails.bp" is always tested and any "-i" value is replaced by "test.in".
+			// With no arguments only the usage is printed; "-test" tests a saved network, else the
+			// network given by "-nn" is trained and saved to "cocktails.bp".
 			ArrayList var = new ArrayList(args);
-			var.Add("-test");
-			var.Add("cocktails.bp");
 			int noArgs = var.Count;
 
 			if(noArgs == 0)
@@ -88,8 +86,7 @@ namespace BPBar
 					list = new ArrayList(nnFile);
 				}
 				
-				// The "-test" token added at startup makes this branch read "test.in" whatever
-				// follows "-i".
+				// With "-test" given, this branch reads "test.in" whatever follows "-i".
 				if(var.Contains("-i"))
 				{
 					int index = var.IndexOf("-i");
