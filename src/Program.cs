@@ -83,6 +83,8 @@ namespace BPBar
 					int index = var.IndexOf("-nn");
 					string nnArgs = (string) var[index + 1];
 					string[] nnFile = parseFile(nnArgs, ".nn");
+					if(nnFile == null)
+						return;
 					list = new ArrayList(nnFile);
 				}
 				
