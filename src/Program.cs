@@ -96,7 +96,6 @@ namespace BPBar
 					if(var.Contains("-test"))
 						inputArgs = "test.in";
 
-					string inputStream = "";
 					string[] inputTokens;
 					
 					//Input / Output Dimensions [smaller # of samples, dim]
@@ -110,9 +109,8 @@ namespace BPBar
 						inputTokens = parseFile(inputArgs, ".in");
 					else 
 					{
-						inputStream = inputArgs;
 						//Parse the input stream.
-						string[] tempArray = inputStream.Split(' ');
+						string[] tempArray = inputArgs.Split(' ');
 						ArrayList temp = new ArrayList();
 						foreach(string str in tempArray)
 							if(str != "")
@@ -188,7 +186,7 @@ namespace BPBar
 						// neuron count; without "-nn" it is empty.
 						ArrayList neuralNet = generateNetwork(list, allFeatureValues);
 						BackProp net = new BackProp(neuralNet, allFeatureValues, allDesiredValues);
-						net.Train(learnRate, maxEpochs, mseGoal, (TrainingMode) mode, traceOut);
+						net.Train(learnRate, maxEpochs, mseGoal, mode, traceOut);
 						net.Save("cocktails");
 					}
 				}
