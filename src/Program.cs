@@ -13,8 +13,8 @@ namespace BPBar
 		{
 			// With no arguments only the usage is printed; "-test" tests a saved network, else the
 			// network given by "-nn" is trained and saved to "cocktails.bp".
-			ArrayList var = new ArrayList(args);
-			int noArgs = var.Count;
+			ArrayList argList = new ArrayList(args);
+			int noArgs = argList.Count;
 
 			if(noArgs == 0)
 			{
@@ -43,45 +43,45 @@ namespace BPBar
 				ArrayList list = new ArrayList();
 				// Each option takes the token right after its first occurrence; a flag given as
 				// the last argument throws when that token is read.
-				if(var.Contains("-n"))
+				if(argList.Contains("-n"))
 				{
-					int index = var.IndexOf("-n");
-					learnRate = Convert.ToDouble(var[index + 1]);
+					int index = argList.IndexOf("-n");
+					learnRate = Convert.ToDouble(argList[index + 1]);
 				}
-				if(var.Contains("-e"))
+				if(argList.Contains("-e"))
 				{
-					int index = var.IndexOf("-e");
-					mseGoal = Convert.ToDouble(var[index + 1]);
+					int index = argList.IndexOf("-e");
+					mseGoal = Convert.ToDouble(argList[index + 1]);
 				}
-				if(var.Contains("-l"))
+				if(argList.Contains("-l"))
 				{
-					int index = var.IndexOf("-l");
-					maxEpochs = Convert.ToInt32(var[index + 1]);
+					int index = argList.IndexOf("-l");
+					maxEpochs = Convert.ToInt32(argList[index + 1]);
 				}
-				if(var.Contains("-m"))
+				if(argList.Contains("-m"))
 				{
-					int index = var.IndexOf("-m");
-					trainingMode = Convert.ToInt32(var[index + 1]);
+					int index = argList.IndexOf("-m");
+					trainingMode = Convert.ToInt32(argList[index + 1]);
 					// Mode values other than 0 or 1 leave the mode at on-line.
 					if (trainingMode == 0)
 						mode = TrainingMode.OnLine;
 					else if (trainingMode == 1)
 						mode = TrainingMode.Batch;
 				}
-				if(var.Contains("-f"))
+				if(argList.Contains("-f"))
 				{
-					int index = var.IndexOf("-f");
-					func = Convert.ToInt32(var[index + 1]);
+					int index = argList.IndexOf("-f");
+					func = Convert.ToInt32(argList[index + 1]);
 				}
-				if(var.Contains("-t"))
+				if(argList.Contains("-t"))
 				{
-					int index = var.IndexOf("-t");
-					traceOut = Convert.ToInt32(var[index + 1]);
+					int index = argList.IndexOf("-t");
+					traceOut = Convert.ToInt32(argList[index + 1]);
 				}
-				if(var.Contains("-nn"))
+				if(argList.Contains("-nn"))
 				{
-					int index = var.IndexOf("-nn");
-					string nnArgs = (string) var[index + 1];
+					int index = argList.IndexOf("-nn");
+					string nnArgs = (string) argList[index + 1];
 					string[] nnFile = parseFile(nnArgs, ".nn");
 					if(nnFile == null)
 						return;
@@ -89,11 +89,11 @@ namespace BPBar
 				}
 				
 				// With "-test" given, this branch reads "test.in" whatever follows "-i".
-				if(var.Contains("-i"))
+				if(argList.Contains("-i"))
 				{
-					int index = var.IndexOf("-i");
-					string inputArgs = (string) var[index + 1];
-					if(var.Contains("-test"))
+					int index = argList.IndexOf("-i");
+					string inputArgs = (string) argList[index + 1];
+					if(argList.Contains("-test"))
 						inputArgs = "test.in";
 
 					string[] inputTokens;
@@ -153,9 +153,9 @@ namespace BPBar
 					}
 					
 					// Test network
-					if (var.Contains("-test")) {
-						index = var.IndexOf("-test");
-						string cocktailsAssg = (string) var[index + 1];
+					if (argList.Contains("-test")) {
+						index = argList.IndexOf("-test");
+						string cocktailsAssg = (string) argList[index + 1];
 						
 						BackProp net = new BackProp(cocktailsAssg);
 						Console.WriteLine("Testing neural network on input samples");
